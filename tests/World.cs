@@ -19,18 +19,24 @@ internal static class World
     public static StringWriter Log;
     public static Player Player;
 
-    /// <param name="wheat">Adds PG_Wheat the way the other plugin would, before ObjectDB wakes.</param>
-    public static void Start(bool wheat = false)
+    /// <param name="others">Items another plugin, loaded first, clones when the game's prefabs
+    /// appear: pairs of name and vanilla base, such as "PG_Wheat", "Barley".</param>
+    public static void Start(params string[] others)
     {
-        Load();
-        StartGame(wheat);
+        Load(others);
+        StartGame();
     }
 
-    public static void Load()
+    public static void Load(params string[] others)
     {
         Engine.Reset();
         Log = new StringWriter();
         Console.SetOut(Log);
+        PrefabManager.OnVanillaPrefabsAvailable += () =>
+        {
+            for (int i = 0; i < others.Length; i += 2)
+                ItemManager.Instance.AddItem(new CustomItem(others[i], others[i + 1], new ItemConfig { Name = others[i] }));
+        };
         GameObject manager = new GameObject("BepInEx_Manager");
         manager.AddComponent<PieItemsPlugin>();
         manager.AddComponent<CobOvenS11Plugin>();
@@ -38,10 +44,9 @@ internal static class World
         Engine.Run(1f);
     }
 
-    public static void StartGame(bool wheat = false)
+    public static void StartGame()
     {
         new GameObject("_NetScene").AddComponent<ZNetScene>();
-        if (wheat) ItemManager.Instance.AddItem(new CustomItem("PG_Wheat", "Barley", new ItemConfig { Name = "Wheat" }));
         new GameObject("_GameMain").AddComponent<ObjectDB>();
         Engine.Run(1f);
         Player = new GameObject("Player").AddComponent<Player>();
