@@ -23,11 +23,11 @@ internal static class World
     /// appear: pairs of name and vanilla base, such as "PG_Wheat", "Barley".</param>
     public static void Start(params string[] others)
     {
-        Load(others);
+        Load(true, others);
         StartGame();
     }
 
-    public static void Load(params string[] others)
+    public static void Load(bool pies = true, params string[] others)
     {
         Engine.Reset();
         Log = new StringWriter();
@@ -38,7 +38,7 @@ internal static class World
                 ItemManager.Instance.AddItem(new CustomItem(others[i], others[i + 1], new ItemConfig { Name = others[i] }));
         };
         GameObject manager = new GameObject("BepInEx_Manager");
-        manager.AddComponent<PieItemsPlugin>();
+        if (pies) manager.AddComponent<PieItemsPlugin>();
         manager.AddComponent<CobOvenS11Plugin>();
         manager.AddComponent<QuernCrankPlugin>();
         Engine.Run(1f);
