@@ -57,12 +57,9 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+        /// <summary>Nothing is drawn, so only the texture is kept.</summary>
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture };
     }
 
     public sealed class Mesh : Object
@@ -148,7 +145,6 @@ namespace UnityEngine
         public Texture2D GetTexture(string property) => values.TryGetValue(property, out object t) ? t as Texture2D : null;
         public void SetFloat(string property, float value) => values[property] = value;
         public void SetInt(string property, int value) => values[property] = (float)value;
-        public float GetFloat(string property) => values.TryGetValue(property, out object v) && v is float f ? f : 0f;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
