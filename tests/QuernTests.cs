@@ -1,7 +1,10 @@
+using System.Collections;
 using System.Linq;
+using System.Reflection;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
+using RalreRia.SybeVia.QuernCrank;
 using UnityEngine;
 using Xunit;
 
@@ -102,6 +105,17 @@ public class QuernTests
     }
 
     [Fact]
+    public void Q3_GrainThatResolvesAfterTheWheatEntriesIsAddedToo()
+    {
+        World.Start("PG_Wheat", "Barley");
+        Engine.Run(4f);
+        ItemManager.Instance.AddItem(new CustomItem("Oats", "Barley", new ItemConfig { Name = "Oats" }));
+        ItemManager.Instance.AddItem(new CustomItem("OatFlour", "BarleyFlour", new ItemConfig { Name = "OatFlour" }));
+        Engine.Run(4f);
+        Assert.Contains("Oats>OatFlour", Conversions(World.Prefab("Piece_Quern")));
+    }
+
+    [Fact]
     public void Q5_EachTurnAddsOnePowerUpToTwenty()
     {
         World.Start();
@@ -190,6 +204,29 @@ public class QuernTests
         Assert.Equal((null, 0.5f), (Part("V3_obj_5_part").mainTexture, (float)System.Math.Round(Part("V3_obj_5_part").color.r, 2)));
         Assert.Equal("(-0.53, 1.40, -0.19)", Mill(quern).m_addOreSwitch.transform.position.ToString());
         Assert.Equal("(0.00, 0.83, 0.60)", Mill(quern).m_outputPoint.position.ToString());
+    }
+
+    [Fact]
+    public void Q9_AFailedInstallLeavesNoPartialModelAndTheRetryBuildsOne()
+    {
+        World.Start();
+        const BindingFlags hidden = BindingFlags.NonPublic | BindingFlags.Static;
+        IDictionary shaders = (IDictionary)typeof(Shader).GetField("BuiltIn", hidden).GetValue(null);
+        Hashtable present = new Hashtable(shaders);
+        // The game lacks the surface shaders until they are put back.
+        shaders.Clear();
+        ((IDictionary)typeof(QuernV3Visuals).GetField("Materials", hidden).GetValue(null)).Clear();
+        GameObject quern;
+        try
+        {
+            quern = World.Build("Piece_Quern");
+            Engine.Run(5f);
+            Assert.NotEqual(0, World.Count("Visual install failed"));
+        }
+        finally { foreach (DictionaryEntry shader in present) shaders[shader.Key] = shader.Value; }
+        Assert.DoesNotContain(quern.GetComponentsInChildren<Transform>(true), t => t.name == "QuernV3_Visuals_Only");
+        Engine.Run(2f);
+        Assert.Single(quern.GetComponentsInChildren<Transform>(true), t => t.name == "QuernV3_Visuals_Only");
     }
 
     [Fact]

@@ -322,18 +322,23 @@ namespace RalreRia.SybeVia.QuernCrank
 
             // The list is rebuilt only when it is out of step. A missing Wheat or PG_Wheat counts
             // as satisfied, so with only PG_Wheat present the list is kept once it holds PG_Wheat
-            // to WheatFlour. Without WheatFlour, the list is always rebuilt.
+            // to WheatFlour. Barley and oats count as satisfied while grain or flour is missing.
+            // Without WheatFlour, the list is always rebuilt.
             bool desired = wheatFlour != null;
             if (desired)
             {
                 bool hasCanonical = wheat == null;
                 bool hasCompat = pgWheat == null;
+                bool hasBarley = barley == null || barleyFlour == null;
+                bool hasOats = oats == null || oatFlour == null;
                 foreach (Smelter.ItemConversion c in quern.m_conversion)
                 {
                     if (wheat != null && c.m_from == wheat && c.m_to == wheatFlour) hasCanonical = true;
                     if (pgWheat != null && c.m_from == pgWheat && c.m_to == wheatFlour) hasCompat = true;
+                    if (c.m_from == barley && c.m_to == barleyFlour) hasBarley = true;
+                    if (c.m_from == oats && c.m_to == oatFlour) hasOats = true;
                 }
-                desired = hasCanonical && hasCompat && quern.m_conversion.Count > 0;
+                desired = hasCanonical && hasCompat && hasBarley && hasOats && quern.m_conversion.Count > 0;
             }
             if (desired) return;
             // Clearing before re-adding keeps entries unique across the many refresh passes.

@@ -21,6 +21,7 @@ namespace RalreRia.SybeVia.QuernCrank
         private static readonly Dictionary<string, Material> Materials = new Dictionary<string, Material>();
         private static readonly Dictionary<string, List<PackedMesh>> GeometryCache = new Dictionary<string, List<PackedMesh>>();
         private static readonly Dictionary<string, Texture2D> TextureCache = new Dictionary<string, Texture2D>();
+        private static readonly BepInEx.Logging.ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource("Quern V3 R29");
 
         private GameObject fullBin;
         private GameObject emptyBin;
@@ -70,13 +71,14 @@ namespace RalreRia.SybeVia.QuernCrank
         /// <summary>
         /// Builds the replacement model under one root, then hides or mutes everything on this
         /// object outside that root. installed is set only after every step succeeds. An exception
-        /// is logged, and Update retries later.
+        /// is logged, the partial root is destroyed, and Update retries later.
         /// </summary>
         private void TryInstall()
         {
             if (installed) return;
             mill = GetComponent<Smelter>();
             if (mill == null) return;
+            GameObject visualRoot = null;
             try
             {
                 List<PackedMesh> assembled = GetGeometry("QuernV3");
@@ -84,7 +86,7 @@ namespace RalreRia.SybeVia.QuernCrank
                 // below.
                 if (assembled.Count < 30) throw new Exception("Incomplete Quern v3 mesh data");
 
-                GameObject visualRoot = new GameObject("QuernV3_Visuals_Only");
+                visualRoot = new GameObject("QuernV3_Visuals_Only");
                 visualRoot.transform.SetParent(transform, false);
                 // Mesh data is in meters. Dividing by NativeScale (1 / 0.42 ≈ 2.38) converts it to
                 // this object's local units, the same conversion MoveSwitch and the output point
@@ -163,11 +165,12 @@ namespace RalreRia.SybeVia.QuernCrank
                 if (animator == null) animator = gameObject.AddComponent<QuernMillstoneAnimator>();
                 animator.Attach(upperPivot.transform);
                 installed = true;
-                BepInEx.Logging.Logger.CreateLogSource("Quern V3 R29").LogInfo("V3 visuals installed; upper stone + handle pivot animated at 60 deg/s only when processing.");
+                Log.LogInfo("V3 visuals installed; upper stone + handle pivot animated at 60 deg/s only when processing.");
             }
             catch (Exception e)
             {
-                BepInEx.Logging.Logger.CreateLogSource("Quern V3 R29").LogError("Visual install failed; native engine remains available: " + e);
+                if (visualRoot != null) Destroy(visualRoot);
+                Log.LogError("Visual install failed; native engine remains available: " + e);
             }
         }
 
