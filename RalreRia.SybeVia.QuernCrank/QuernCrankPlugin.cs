@@ -61,13 +61,13 @@ namespace RalreRia.SybeVia.QuernCrank
                 catch (Exception ex) { Logger.LogWarning("[QuernCrank R29] Canonical Wheat retry: " + ex.Message); }
                 try { RefreshConversions(); }
                 catch (Exception ex) { Logger.LogWarning("[QuernCrank R29] Conversion retry: " + ex.Message); }
-                try { R29Cleanup.MigratePlayerWheat(); }
+                try { LegacyCleanup.MigratePlayerWheat(); }
                 catch (Exception ex) { Logger.LogWarning("[QuernCrank R29] Inventory migration: " + ex.Message); }
                 try { QuernItemIcons.ApplyAll(); }
                 catch (Exception ex) { Logger.LogWarning("[QuernCrank R29] Icon retry: " + ex.Message); }
-                try { R29Cleanup.RefreshVisibleEntries(); }
+                try { LegacyCleanup.RefreshVisibleEntries(); }
                 catch (Exception ex) { Logger.LogWarning("[QuernCrank R29] Menu refresh: " + ex.Message); }
-                try { R29Cleanup.RetireOldPrefabs(); }
+                try { LegacyCleanup.RetireOldPrefabs(); }
                 catch (Exception ex) { Logger.LogWarning("[QuernCrank R29] Legacy cleanup: " + ex.Message); }
             }
             // The status line is logged once, and only after a local player and the message HUD
@@ -194,8 +194,8 @@ namespace RalreRia.SybeVia.QuernCrank
         {
             try
             {
-                R29Cleanup.RefreshVisibleEntries();
-                R29Cleanup.RetireOldPrefabs();
+                LegacyCleanup.RefreshVisibleEntries();
+                LegacyCleanup.RetireOldPrefabs();
                 Logger.LogInfo("[QuernCrank R29] Finalized piece menu + oven icon/description");
             }
             catch (Exception ex) { Logger.LogWarning("[QuernCrank R29] Finalizing pieces: " + ex.Message); }
@@ -204,8 +204,8 @@ namespace RalreRia.SybeVia.QuernCrank
         {
             try
             {
-                R29Cleanup.RefreshVisibleEntries();
-                R29Cleanup.RetireOldPrefabs();
+                LegacyCleanup.RefreshVisibleEntries();
+                LegacyCleanup.RetireOldPrefabs();
                 Logger.LogInfo("[QuernCrank R29] Finalized inventory wheat icons and legacy wheat registration");
             }
             catch (Exception ex) { Logger.LogWarning("[QuernCrank R29] Finalizing items: " + ex.Message); }

@@ -15,7 +15,7 @@ internal static class Program
     {
         GameObject manager = new GameObject("BepInEx_Manager");
         manager.AddComponent<PieItemsPlugin>();
-        manager.AddComponent<CobOvenS11Plugin>();
+        manager.AddComponent<CobOvenPlugin>();
         manager.AddComponent<QuernCrankPlugin>();
         Engine.Run(1f);
 

@@ -71,7 +71,7 @@ public class CobOvenTests
         World.Load(false);
         World.StartGame();
         GameObject oven = World.Build("Piece_CobOven");
-        S1OvenConversionBinder binder = oven.GetComponent<S1OvenConversionBinder>();
+        OvenConversionBinder binder = oven.GetComponent<OvenConversionBinder>();
         Assert.True(binder.IsInvoking("Refresh"));
         new GameObject("LatePlugin").AddComponent<PieItemsPlugin>();
         Engine.Run(6f);

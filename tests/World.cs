@@ -39,7 +39,7 @@ internal static class World
         };
         GameObject manager = new GameObject("BepInEx_Manager");
         if (pies) manager.AddComponent<PieItemsPlugin>();
-        manager.AddComponent<CobOvenS11Plugin>();
+        manager.AddComponent<CobOvenPlugin>();
         manager.AddComponent<QuernCrankPlugin>();
         Engine.Run(1f);
     }

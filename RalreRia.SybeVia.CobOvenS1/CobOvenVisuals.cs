@@ -8,10 +8,10 @@ namespace RalreRia.SybeVia.CobOvenS1 {
 /// The cob oven's embedded art: "S1_Icon_CobOven" and "S1_Texture_Cob", each a gzipped raw
 /// 512x512 RGBA32 image.
 /// </summary>
-public static class S1Visuals {
+public static class CobOvenVisuals {
   static Material cob;
   static Texture2D Read(string resource, TextureWrapMode wrap){
-    using(Stream s=typeof(S1Visuals).Assembly.GetManifestResourceStream(resource)){
+    using(Stream s=typeof(CobOvenVisuals).Assembly.GetManifestResourceStream(resource)){
       if(s==null) throw new Exception("Missing embedded image "+resource);
       using(var d=new GZipStream(s,CompressionMode.Decompress))
       using(var ms=new MemoryStream()){

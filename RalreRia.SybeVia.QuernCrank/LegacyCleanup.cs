@@ -4,11 +4,11 @@ using UnityEngine;
 namespace RalreRia.SybeVia.QuernCrank
 {
     /// <summary>
-    /// Keeps what the player already has in step with the final R29 names: carried PG_Wheat
+    /// Keeps what the player already has in step with the final names: carried PG_Wheat
     /// becomes Wheat, carried wheat and flour show the quern's texts and icons, and only the one
     /// functional Piece_Quern stays in the Hammer table.
     /// </summary>
-    public static class R29Cleanup
+    public static class LegacyCleanup
     {
         private static readonly string[] QuernItems = { "Wheat", "PG_Wheat", "WheatFlour" };
 

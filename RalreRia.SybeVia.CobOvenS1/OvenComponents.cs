@@ -8,9 +8,9 @@ using UnityEngine;
 
 namespace RalreRia.SybeVia.CobOvenS1
 {
-    // S11 hearth flame: half-scale native Campfire|fire_pit continuous flame clone.
+    // Hearth flame: half-scale native Campfire|fire_pit continuous flame clone.
     // No smoke systems are cloned here.
-    public sealed class S11HearthFlame : MonoBehaviour
+    public sealed class HearthFlame : MonoBehaviour
     {
         private static readonly BepInEx.Logging.ManualLogSource Log =
             BepInEx.Logging.Logger.CreateLogSource("SybeVia S11 Hearth");
@@ -281,7 +281,7 @@ namespace RalreRia.SybeVia.CobOvenS1
     }
 
     // One disabled native SmokeSpawner at the chimney, enabled only while fuel is positive.
-    public sealed class S11PhysicalChimneySmoke : MonoBehaviour
+    public sealed class PhysicalChimneySmoke : MonoBehaviour
     {
         private static readonly BepInEx.Logging.ManualLogSource Log =
             BepInEx.Logging.Logger.CreateLogSource("SybeVia S11 PhysicalSmoke");
@@ -441,7 +441,7 @@ namespace RalreRia.SybeVia.CobOvenS1
     /// Mirrors slot 0 of the synced ZDO as a cloned pie model on an internal shelf anchor and hides
     /// the stock slot meshes while a known pie is there.
     /// </summary>
-    public sealed class S11PieDisplay : MonoBehaviour
+    public sealed class PieDisplay : MonoBehaviour
     {
         private static readonly BepInEx.Logging.ManualLogSource Log =
             BepInEx.Logging.Logger.CreateLogSource("SybeVia S11 PieDisplay");

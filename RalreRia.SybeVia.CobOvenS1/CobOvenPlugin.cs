@@ -11,7 +11,7 @@ namespace RalreRia.SybeVia.CobOvenS1 {
 [BepInPlugin("ralreria.sybevia.coboven.s1","SybeVia Cob Oven S11","0.1.11")]
 [BepInDependency(Jotunn.Main.ModGuid,BepInDependency.DependencyFlags.HardDependency)]
 [BepInDependency("ralreria.sybevia",BepInDependency.DependencyFlags.HardDependency)]
-public sealed class CobOvenS11Plugin:BaseUnityPlugin {
+public sealed class CobOvenPlugin:BaseUnityPlugin {
   const string OvenPrefab="Piece_CobOven";
   bool registered;
   float nextAttempt;
@@ -41,7 +41,7 @@ public sealed class CobOvenS11Plugin:BaseUnityPlugin {
     try{
       if(PrefabManager.Instance.GetPrefab("piece_oven")==null){ Logger.LogWarning("[Cob Oven S11] Native stone oven not yet available"); return; }
       Sprite icon=null;
-      try{ icon=S1Visuals.LoadIcon(); }catch(Exception ex){
+      try{ icon=CobOvenVisuals.LoadIcon(); }catch(Exception ex){
         Logger.LogWarning("[Cob Oven S11] Icon unavailable; using vanilla oven icon: "+ex.Message);
         GameObject oldPrefab=PrefabManager.Instance.GetPrefab("piece_oven");
         Piece oldPiece=oldPrefab!=null?oldPrefab.GetComponent<Piece>():null;
@@ -79,18 +79,18 @@ public sealed class CobOvenS11Plugin:BaseUnityPlugin {
       try{ ConfigureNativeCooking(piece, piece.GetComponent<CookingStation>()??piece.GetComponentInChildren<CookingStation>(true)); }
       catch(Exception ex){ Logger.LogError("[Cob Oven S11] Cooking config failed; registered native oven remains: "+ex); }
       try{
-        int replaced=S1Visuals.InstallAppearance(piece);
+        int replaced=CobOvenVisuals.InstallAppearance(piece);
         Logger.LogInfo("[Cob Oven S11] Recovered cob appearance; replaced surface materials="+replaced);
       }catch(Exception ex){
         Logger.LogError("[Cob Oven S11] Visual asset loading failed; registered oven remains (vanilla look): "+ex);
       }
-      try{ if(piece.GetComponent<S1OvenConversionBinder>()==null) piece.AddComponent<S1OvenConversionBinder>(); }
+      try{ if(piece.GetComponent<OvenConversionBinder>()==null) piece.AddComponent<OvenConversionBinder>(); }
       catch(Exception ex){ Logger.LogError("[Cob Oven S11] Pie conversion binder failed: "+ex); }
-      try{ if(piece.GetComponent<S11HearthFlame>()==null) piece.AddComponent<S11HearthFlame>(); }
+      try{ if(piece.GetComponent<HearthFlame>()==null) piece.AddComponent<HearthFlame>(); }
       catch(Exception ex){ Logger.LogWarning("[Cob Oven S11] Campfire animation unavailable: "+ex.Message); }
-      try{ if(piece.GetComponent<S11PhysicalChimneySmoke>()==null) piece.AddComponent<S11PhysicalChimneySmoke>(); }
+      try{ if(piece.GetComponent<PhysicalChimneySmoke>()==null) piece.AddComponent<PhysicalChimneySmoke>(); }
       catch(Exception ex){ Logger.LogWarning("[Cob Oven S11] Native physical smoke unavailable: "+ex.Message); }
-      try{ if(piece.GetComponent<S11PieDisplay>()==null) piece.AddComponent<S11PieDisplay>(); }
+      try{ if(piece.GetComponent<PieDisplay>()==null) piece.AddComponent<PieDisplay>(); }
       catch(Exception ex){ Logger.LogWarning("[Cob Oven S11] Pie display unavailable: "+ex.Message); }
       RefreshRegisteredPrefab();
       Logger.LogInfo("[Cob Oven S11] Oven registration complete. Core inventory/food items untouched. No scene-wide smoke scanning.");
@@ -198,12 +198,12 @@ public sealed class CobOvenS11Plugin:BaseUnityPlugin {
     if(!registered) return;
     try{ var prefab=PrefabManager.Instance.GetPrefab(OvenPrefab);
       if(prefab==null) return;
-      var binder=prefab.GetComponent<S1OvenConversionBinder>();
+      var binder=prefab.GetComponent<OvenConversionBinder>();
       if(binder!=null) binder.Refresh(); }
     catch(Exception ex){ Logger.LogWarning("[Cob Oven S11] Conversion refresh: "+ex.Message); }
   }
 }
-public sealed class S1OvenConversionBinder:MonoBehaviour {
+public sealed class OvenConversionBinder:MonoBehaviour {
   /// <summary>
   /// Each row pairs an uncooked item prefab name with the baked item that replaces it.
   /// </summary>
