@@ -26,7 +26,7 @@ namespace RalreRia.SybeVia.QuernCrank
         private string registrationStatus = "WAITING FOR PREFABS";
         private bool legacyQuernRemoved;
         private bool wheatLegacyChecked;
-        private float nextIconRetry;
+        private float nextRetry;
         private bool diagnosticShown;
         private void Awake()
         {
@@ -54,9 +54,9 @@ namespace RalreRia.SybeVia.QuernCrank
         {
             // Each step runs every 3 seconds in its own try, so one failing step does not skip the
             // others.
-            if (Time.time >= nextIconRetry)
+            if (Time.time >= nextRetry)
             {
-                nextIconRetry = Time.time + 3f;
+                nextRetry = Time.time + 3f;
                 try { EnsureCanonicalWheat(); }
                 catch (Exception ex) { Logger.LogWarning("[QuernCrank R29] Canonical Wheat retry: " + ex.Message); }
                 try { RefreshConversions(); }

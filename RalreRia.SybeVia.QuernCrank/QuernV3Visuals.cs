@@ -60,12 +60,12 @@ namespace RalreRia.SybeVia.QuernCrank
 
             // A positive queued count shows the full bin, and a positive spawn amount the full
             // bowl. Each full/empty pair is always set opposite.
-            bool hasFlour = z.GetInt(global::ZDOVars.s_queued, 0) > 0;
-            bool hasBowl = z.GetInt(global::ZDOVars.s_spawnAmount, 0) > 0;
-            if (emptyBin != null) emptyBin.SetActive(!hasFlour);
-            if (fullBin != null) fullBin.SetActive(hasFlour);
-            if (emptyBowl != null) emptyBowl.SetActive(!hasBowl);
-            if (fullBowl != null) fullBowl.SetActive(hasBowl);
+            bool hasGrain = z.GetInt(ZDOVars.s_queued, 0) > 0;
+            bool hasFlour = z.GetInt(ZDOVars.s_spawnAmount, 0) > 0;
+            if (emptyBin != null) emptyBin.SetActive(!hasGrain);
+            if (fullBin != null) fullBin.SetActive(hasGrain);
+            if (emptyBowl != null) emptyBowl.SetActive(!hasFlour);
+            if (fullBowl != null) fullBowl.SetActive(hasFlour);
         }
 
         /// <summary>
