@@ -1,6 +1,4 @@
 using System;
-using System.Reflection;
-using System.Collections.Generic;
 using BepInEx;
 using Jotunn.Configs;
 using Jotunn.Entities;

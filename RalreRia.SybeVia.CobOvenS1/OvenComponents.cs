@@ -1,9 +1,5 @@
 using System.Reflection;
-using BepInEx;
-using Jotunn.Entities;
-using Jotunn.Extensions;
 using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
 
 namespace RalreRia.SybeVia.CobOvenS1

@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.IO; using System.Reflection; using BepInEx; using BepInEx.Logging; using Jotunn.Configs; using Jotunn.Entities; using Jotunn.Managers; using UnityEngine;
+using System; using System.Collections.Generic; using System.Reflection; using BepInEx; using BepInEx.Logging; using Jotunn.Configs; using Jotunn.Entities; using Jotunn.Managers; using UnityEngine;
 namespace RalreRia.SybeVia.Pies {
 [BepInPlugin("ralreria.sybevia.piesr30","SybeVia 12 Custom Pies R34","0.1.85")]
 [BepInDependency("com.jotunn.jotunn",BepInDependency.DependencyFlags.HardDependency)]
@@ -28,7 +28,7 @@ public sealed class PieItemsPlugin:BaseUnityPlugin{
   new PieDef("NordicFishPie","Nordic Fish Pie","fishandpoteitrpie",82,82,0,7,40,new[]{new Ingredient("OatFlour",4),new Ingredient("FishCooked",2),new Ingredient("Poteitr",2),new Ingredient("Carrot",1),new Ingredient("Turnip",1),new Ingredient("Onion",1)})
  };
  static readonly Dictionary<string,string[]> Aliases=new Dictionary<string,string[]>(StringComparer.Ordinal){{"CookedMeat",new[]{"CookedMeat","CookedBoarMeat"}},{"QueensJam",new[]{"QueensJam","Queensjam"}},{"Cloudberry",new[]{"Cloudberry","Cloudberries"}},{"MushroomYellow",new[]{"MushroomYellow","MushroomYellowCap"}},{"MushroomMagecap",new[]{"MushroomMagecap","Magecap"}},{"MushroomJotunPuffs",new[]{"MushroomJotunPuffs","JotunPuffs"}},{"ChickenEgg",new[]{"ChickenEgg","Egg"}},{"CookedBugMeat",new[]{"CookedBugMeat","CookedSeekerMeat"}},{"CookedChickenMeat",new[]{"CookedChickenMeat","ChickenMeatCooked"}},{"Vineberry",new[]{"Vineberry","VineberryCluster","Vineberries"}},{"OatFlour",new[]{"OatFlour","OatsFlour"}},{"Lingonberries",new[]{"Lingonberries","Lingonberry"}},{"FishCooked",new[]{"FishCooked","CookedFish"}},{"Poteitr",new[]{"Poteitr","PoteitrRaw"}},{"WheatFlour",new[]{"WheatFlour","PG_WheatFlour"}}};
- bool registered;bool piesFailedWarningLogged;float nextRetry;bool conversionsSubmitted;readonly HashSet<string> reported=new HashSet<string>();
+ bool registered;bool piesFailedWarningLogged;float nextRetry;bool conversionsSubmitted;
  readonly HashSet<string> deferredIngredientNames=new HashSet<string>(StringComparer.Ordinal);
  readonly HashSet<string> loggedMissingAfterRegistration=new HashSet<string>(StringComparer.Ordinal);
  internal static ManualLogSource Log;void Awake(){Log=Logger;PrefabManager.OnVanillaPrefabsAvailable+=Register;ItemManager.OnVanillaItemsAvailable+=Register;ItemManager.OnItemsRegisteredFejd+=Register;ItemManager.OnItemsRegistered+=VerifyItemsAfterDatabaseLoad;ItemManager.OnItemsRegistered+=RefreshOvens;PieceManager.OnPiecesRegistered+=RefreshOvens;Logger.LogInfo("[SybeVia R34] 12 CUSTOM pie pairs; 4 vanilla CSV recipes left untouched. Bakery registration pending.");}

@@ -22,10 +22,7 @@ namespace RalreRia.SybeVia.QuernCrank
         private bool processorConfigured;
         private bool wheatFlourAttempted;
         private bool canonicalWheatAttempted;
-        private bool warnedWheatMissing;
         private string registrationStatus = "WAITING FOR PREFABS";
-        private bool legacyQuernRemoved;
-        private bool wheatLegacyChecked;
         private float nextRetry;
         private bool diagnosticShown;
         private void Awake()

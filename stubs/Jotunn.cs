@@ -16,16 +16,6 @@ namespace Jotunn
     }
 }
 
-namespace Jotunn.Utils
-{
-    public static class AssetUtils { }
-}
-
-namespace Jotunn.Extensions
-{
-    public static class GameObjectExtensions { }
-}
-
 namespace Jotunn.Configs
 {
     public class RequirementConfig
