@@ -140,7 +140,7 @@ public sealed class CobOvenPlugin:BaseUnityPlugin {
     // kept. Every other collider on the clone is turned off.
     foreach(var candidate in root.GetComponentsInChildren<Collider>(true))
       if(candidate!=null && candidate!=interact &&
-          !(candidate.transform==foodSwitch.transform |
+          !(candidate.transform==foodSwitch.transform ||
           candidate.transform==fuelSwitch.transform)) {
         candidate.enabled=false; disabledHit++;
       }

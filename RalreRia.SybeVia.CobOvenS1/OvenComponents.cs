@@ -178,8 +178,7 @@ namespace RalreRia.SybeVia.CobOvenS1
                     // Keeps each emitter's offset from the fire pit root. Under fx, which is
                     // scaled (0.5, 0.25, 0.5), an emitter 0.4 above the root ends up 0.1 above the
                     // fx origin.
-                    Vector3 local = prefab.transform.InverseTransformPoint(source.transform.position);
-                    go.transform.localPosition = new Vector3(local.x,local.y,local.z);
+                    go.transform.localPosition = prefab.transform.InverseTransformPoint(source.transform.position);
                     go.transform.localRotation = Quaternion.identity;
                     go.transform.localScale = Vector3.one;
                     go.SetActive(true);

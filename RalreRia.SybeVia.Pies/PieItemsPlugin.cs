@@ -50,16 +50,16 @@ public sealed class PieItemsPlugin:BaseUnityPlugin{
  static int CountObjectDbPiePrefabs(){
   int count=0;if(ObjectDB.instance==null)return 0;
   foreach(PieDef pie in Pies){
-   var raw=ObjectDB.instance.GetItemPrefab(pie.Raw);if(raw!=null)count++;
-   var cooked=ObjectDB.instance.GetItemPrefab(pie.Cooked);if(cooked!=null)count++;
+   if(ObjectDB.instance.GetItemPrefab(pie.Raw)!=null)count++;
+   if(ObjectDB.instance.GetItemPrefab(pie.Cooked)!=null)count++;
   }
   return count;
  }
  static int CountAvailablePiePrefabs(){
   int count=0;
   foreach (PieDef pie in Pies) {
-   var raw = FindPrefab(pie.Raw); if (raw != null) count++;
-   var cooked = FindPrefab(pie.Cooked); if (cooked != null) count++;
+   if (FindPrefab(pie.Raw) != null) count++;
+   if (FindPrefab(pie.Cooked) != null) count++;
   }
   return count;
  }
@@ -139,9 +139,8 @@ public sealed class PieItemsPlugin:BaseUnityPlugin{
   // The icon is also written onto the shared item data after the visuals are installed.
   ItemDrop drop=item.ItemPrefab.GetComponent<ItemDrop>();if(drop!=null&&drop.m_itemData!=null&&drop.m_itemData.m_shared!=null)drop.m_itemData.m_shared.m_icons=new Sprite[]{PieVisuals.ReadIcon((cooked?"cooked_":"uncooked_")+pie.Asset)};
   if(cooked){
-   ItemDrop d=item.ItemPrefab.GetComponent<ItemDrop>();
-   if(d==null||d.m_itemData==null||d.m_itemData.m_shared==null)throw new Exception("Cooked template has no item SharedData");
-   ItemDrop.ItemData.SharedData s=d.m_itemData.m_shared;
+   if(drop==null||drop.m_itemData==null||drop.m_itemData.m_shared==null)throw new Exception("Cooked template has no item SharedData");
+   ItemDrop.ItemData.SharedData s=drop.m_itemData.m_shared;
    // Burn time is in seconds: 30 minutes gives 1800, 40 gives 2400.
    SetFloat(s,"m_food",pie.Health);SetFloat(s,"m_foodStamina",pie.Stamina);SetFloat(s,"m_foodEitr",pie.Eitr);SetFloat(s,"m_foodRegen",pie.Heal);SetFloat(s,"m_foodBurnTime",pie.Minutes*60);
   }

@@ -105,8 +105,7 @@ namespace RalreRia.SybeVia.QuernCrank
                 CustomPiece custom = new CustomPiece(EnginePrefab, "smelter", p);
                 engine = custom.PiecePrefab;
                 if (engine == null) throw new Exception("Jotunn returned no cloned prefab");
-                bool added = PieceManager.Instance.AddPiece(custom);
-                if (!added) throw new Exception("PieceManager.AddPiece returned FALSE");
+                if (!PieceManager.Instance.AddPiece(custom)) throw new Exception("PieceManager.AddPiece returned FALSE");
                 // registered is set before processor setup. If setup fails, the piece stays
                 // registered, but RefreshConversions does nothing because it needs
                 // processorConfigured too.
@@ -184,7 +183,7 @@ namespace RalreRia.SybeVia.QuernCrank
             ramp.AddComponent<QuernRampCollection>();
             // The scale also applies to the ramp. Its local offset of (0, 2.048, 1.381) ends up
             // about 0.86 up and 0.58 forward.
-            prefab.transform.localScale = new Vector3(0.42f, 0.42f, 0.42f);
+            prefab.transform.localScale = Vector3.one * QuernV3Visuals.NativeScale;
         }
 
         private void FinalizeRegisteredPieces()

@@ -12,7 +12,7 @@ namespace RalreRia.SybeVia.QuernCrank
     /// </summary>
     public sealed class QuernV3Visuals : MonoBehaviour
     {
-        private const float NativeScale = 0.42f;
+        internal const float NativeScale = 0.42f;
         private static readonly Vector3 UpperStoneCenter = new Vector3(0.275f, 1.40f, -0.13f);
         /// <summary>
         /// These caches are shared by all instances for the life of the process; entries are never

@@ -20,7 +20,7 @@ namespace RalreRia.SybeVia.QuernCrank
             if (bag.Count < 1) throw new System.Exception("No WheatBag mesh data");
             GameObject root = new GameObject("PG_WheatBag_R23");
             root.transform.SetParent(prefab.transform, false);
-            root.transform.localPosition = new Vector3(0f, 0.000f, 0f);
+            root.transform.localPosition = Vector3.zero;
             root.transform.localRotation = Quaternion.identity;
             foreach (QuernV3Visuals.PackedMesh pm in bag)
                 QuernV3Visuals.CreateVisual(pm, root.transform, "WheatBag");
