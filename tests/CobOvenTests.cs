@@ -17,7 +17,7 @@ public class CobOvenTests
     private static Transform Shelf(GameObject oven) => oven.transform.Find("S11_TrueSizePieDisplay_IndependentOfVanillaAttach");
 
     [Fact]
-    public void C1_TheCobOvenIsInTheHammerTableGatedByTheWorkbench()
+    public void TheCobOvenIsInTheHammerTableGatedByTheWorkbench()
     {
         World.Start();
         GameObject prefab = Assert.Single(World.Hammer.m_pieces, p => p.name == "Piece_CobOven");
@@ -28,7 +28,7 @@ public class CobOvenTests
     }
 
     [Fact]
-    public void C1_RegistrationRetriesEveryFourSecondsUntilTheStoneOvenExists()
+    public void RegistrationRetriesEveryFourSecondsUntilTheStoneOvenExists()
     {
         World.Load();
         Engine.Run(9f);
@@ -40,7 +40,7 @@ public class CobOvenTests
     }
 
     [Fact]
-    public void C2_C3_ThePieceIsSetUpForNativeCookingWithTheCobLook()
+    public void ThePieceIsSetUpForNativeCookingWithTheCobLook()
     {
         World.Start();
         GameObject prefab = World.Prefab("Piece_CobOven");
@@ -59,14 +59,14 @@ public class CobOvenTests
         ParticleSystem inherited = prefab.GetComponentsInChildren<ParticleSystem>(true).Single();
         Assert.False(inherited.emission.enabled || inherited.GetComponent<ParticleSystemRenderer>().enabled);
         Assert.Equal(("S11_HasFire_SmokeIsolation", 0), (oven.m_haveFireObject.name, oven.m_haveFireObject.transform.childCount));
-        // C3: the surface renderers wear the cob material; the particle renderer keeps its own.
+        // The surface renderers wear the cob material; the particle renderer keeps its own.
         Assert.Contains("replaced surface materials=2", World.Log.ToString());
         Assert.Equal("S1_CobSurface", prefab.transform.Find("body").GetComponent<MeshRenderer>().sharedMaterial.name);
         Assert.Equal("flame", inherited.GetComponent<ParticleSystemRenderer>().sharedMaterial.name);
     }
 
     [Fact]
-    public void C4_TheBinderRetriesUntilAllTwelvePiesAreLinked()
+    public void TheBinderRetriesUntilAllTwelvePiesAreLinked()
     {
         World.Load(false);
         World.StartGame();
@@ -80,7 +80,7 @@ public class CobOvenTests
     }
 
     [Fact]
-    public void C5_C6_FlameLightAndChimneySmokeFollowTheFuel()
+    public void FlameLightAndChimneySmokeFollowTheFuel()
     {
         World.Start();
         GameObject oven = World.Build("Piece_CobOven");
@@ -104,7 +104,7 @@ public class CobOvenTests
     }
 
     [Fact]
-    public void C5_OnlyTheFirePitsFlameEmittersAreCloned()
+    public void OnlyTheFirePitsFlameEmittersAreCloned()
     {
         World.Start();
         GameObject oven = World.Build("Piece_CobOven");
@@ -119,7 +119,7 @@ public class CobOvenTests
     }
 
     [Fact]
-    public void C7_ThePieInSlotZeroIsShownOnTheShelfUntilTakenOut()
+    public void ThePieInSlotZeroIsShownOnTheShelfUntilTakenOut()
     {
         World.Start();
         GameObject oven = Fuelled(World.Build("Piece_CobOven"));
@@ -141,7 +141,7 @@ public class CobOvenTests
     }
 
     [Fact]
-    public void C7_AnUncookedPieAtStatusOneIsShownBaked()
+    public void AnUncookedPieAtStatusOneIsShownBaked()
     {
         World.Start();
         GameObject oven = World.Build("Piece_CobOven");

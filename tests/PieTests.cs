@@ -16,7 +16,7 @@ public class PieTests
         oven.GetComponent<CookingStation>().m_conversion.Count(c => c.m_from != null && c.m_from.name == from);
 
     [Fact]
-    public void P1_PieItemsAreClonedWithTheirTextsModelsAndFood()
+    public void PieItemsAreClonedWithTheirTextsModelsAndFood()
     {
         World.Start();
         Assert.Equal(24, CountPies(n => ObjectDB.instance.GetItemPrefab(n) != null));
@@ -34,7 +34,7 @@ public class PieTests
     }
 
     [Fact]
-    public void P1_BeforeTheTemplatesItWarnsOnceAndRegistersWhenTheyAppear()
+    public void BeforeTheTemplatesItWarnsOnceAndRegistersWhenTheyAppear()
     {
         World.Load();
         Engine.Run(10f);
@@ -46,7 +46,7 @@ public class PieTests
     }
 
     [Fact]
-    public void P2_CauldronRecipesResolveIngredientsThroughTheAliases()
+    public void CauldronRecipesResolveIngredientsThroughTheAliases()
     {
         World.Start("OatsFlour", "BarleyFlour");
         Recipe[] recipes = ObjectDB.instance.m_recipes.Where(r => r.name.StartsWith("Recipe_SybeVia_")).ToArray();
@@ -60,7 +60,7 @@ public class PieTests
     }
 
     [Fact]
-    public void P2_WithoutAnyAliasTheCanonicalNameIsKept()
+    public void WithoutAnyAliasTheCanonicalNameIsKept()
     {
         World.Start();
         Assert.Contains("Deferred ingredient lookup until item registration: WheatFlour, OatFlour, CookedMooseMeat, Lingonberries, Poteitr", World.Log.ToString());
@@ -68,7 +68,7 @@ public class PieTests
     }
 
     [Fact]
-    public void P3_AnUncookedPieBakesInAFuelledOven()
+    public void AnUncookedPieBakesInAFuelledOven()
     {
         World.Start();
         foreach (string oven in new[] { "piece_oven", "Piece_CobOven" })
@@ -85,7 +85,7 @@ public class PieTests
     }
 
     [Fact]
-    public void P3_OvensInTheWorldAreFoundByNameOrPieceAndGetNoDuplicates()
+    public void OvensInTheWorldAreFoundByNameOrPieceAndGetNoDuplicates()
     {
         World.Start();
         GameObject cob = World.Build("piece_oven");
@@ -103,7 +103,7 @@ public class PieTests
     }
 
     [Fact]
-    public void P4_VerificationAndMissingIngredientsAreLoggedOnce()
+    public void VerificationAndMissingIngredientsAreLoggedOnce()
     {
         World.Start();
         Assert.Equal(1, World.Count("Verified all 24 pies in the game ObjectDB."));

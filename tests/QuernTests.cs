@@ -26,7 +26,7 @@ public class QuernTests
         Resources.FindObjectsOfTypeAll<ItemDrop>().Where(d => d.name == name + "(Clone)" && d.gameObject.activeInHierarchy).ToArray();
 
     [Fact]
-    public void Q1_TheQuernIsInTheHammerTableAndTheStatusLineWaitsForThePlayer()
+    public void TheQuernIsInTheHammerTableAndTheStatusLineWaitsForThePlayer()
     {
         World.Load();
         World.StartGame();
@@ -39,7 +39,7 @@ public class QuernTests
     }
 
     [Fact]
-    public void Q2_TheSmelterIsTurnedIntoAQuietHandPoweredProcessor()
+    public void TheSmelterIsTurnedIntoAQuietHandPoweredProcessor()
     {
         World.Start();
         GameObject prefab = World.Prefab("Piece_Quern");
@@ -56,7 +56,7 @@ public class QuernTests
     }
 
     [Fact]
-    public void Q3_WithoutWheatOnlyBarleyIsGround()
+    public void WithoutWheatOnlyBarleyIsGround()
     {
         World.Start();
         Engine.Run(4f);
@@ -67,29 +67,29 @@ public class QuernTests
     }
 
     [Fact]
-    public void Q3_Q4_Q10_Q11_WheatIsMadeFromPgWheatAndBothGrindToWheatFlour()
+    public void WheatIsMadeFromPgWheatAndBothGrindToWheatFlour()
     {
         World.Start("PG_Wheat", "Barley");
         GameObject wheat = ObjectDB.instance.GetItemPrefab("Wheat"), flour = ObjectDB.instance.GetItemPrefab("WheatFlour");
         Assert.Equal(("Wheat", "Wheat Flour"), (wheat.GetComponent<ItemDrop>().m_itemData.m_shared.m_name, flour.GetComponent<ItemDrop>().m_itemData.m_shared.m_name));
         Engine.Run(10f);
         Assert.Equal(new[] { "Barley>BarleyFlour", "Wheat>WheatFlour", "PG_Wheat>WheatFlour" }, Conversions(World.Prefab("Piece_Quern")));
-        // Q4: the bag model replaces the cloned sack.
+        // The bag model replaces the cloned sack.
         Assert.NotNull(flour.transform.Find("PG_WheatBag_R23/VisibleFlourFill"));
         Assert.False(flour.transform.Find("model").GetComponent<MeshRenderer>().enabled);
-        // Q10: icons and texts.
+        // Icons and texts.
         string Icon(string item) => World.Prefab(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0].name;
         Assert.Equal(new[] { "QuernR29_Wheat", "QuernR29_Wheat", "QuernR29_FlourBag" }, new[] { Icon("Wheat"), Icon("PG_Wheat"), Icon("WheatFlour") });
         Piece cob = World.Prefab("Piece_CobOven").GetComponent<Piece>();
         Assert.Equal("QuernR29_Oven", cob.m_icon.name);
         Assert.StartsWith("A rustic wood-fired cob oven", cob.m_description);
-        // Q11: sparkles cloned from Bread, once each.
+        // Sparkles cloned from Bread, once each.
         foreach (GameObject item in new[] { wheat, flour })
             Assert.Same(Assert.Single(item.GetComponentsInChildren<Transform>(true), t => t.name == "PG_R24_Sparkles").gameObject, item.GetComponent<ItemDrop>().m_pieceDisabledObj);
     }
 
     [Fact]
-    public void Q3_ConversionsAreRebuiltOnlyWhenOutOfStep()
+    public void ConversionsAreRebuiltOnlyWhenOutOfStep()
     {
         World.Start("PG_Wheat", "Barley");
         Smelter mill = Mill(World.Prefab("Piece_Quern"));
@@ -105,7 +105,7 @@ public class QuernTests
     }
 
     [Fact]
-    public void Q3_GrainThatResolvesAfterTheWheatEntriesIsAddedToo()
+    public void GrainThatResolvesAfterTheWheatEntriesIsAddedToo()
     {
         World.Start("PG_Wheat", "Barley");
         Engine.Run(4f);
@@ -116,7 +116,7 @@ public class QuernTests
     }
 
     [Fact]
-    public void Q5_EachTurnAddsOnePowerUpToTwenty()
+    public void EachTurnAddsOnePowerUpToTwenty()
     {
         World.Start();
         GameObject quern = World.Build("Piece_Quern");
@@ -131,7 +131,7 @@ public class QuernTests
     }
 
     [Fact]
-    public void Q5_JustUnderTwentyCountsAsFull()
+    public void JustUnderTwentyCountsAsFull()
     {
         World.Start();
         GameObject quern = World.Build("Piece_Quern");
@@ -146,7 +146,7 @@ public class QuernTests
     }
 
     [Fact]
-    public void Q6_OnePressOnTheRampEmptiesTheWaitingFlourAsOneStack()
+    public void OnePressOnTheRampEmptiesTheWaitingFlourAsOneStack()
     {
         World.Start();
         GameObject quern = World.Build("Piece_Quern");
@@ -162,7 +162,7 @@ public class QuernTests
     }
 
     [Fact]
-    public void Q7_Q8_Q9_GrindingTurnsTheStoneFillsTheBowlAndEmptiesItself()
+    public void GrindingTurnsTheStoneFillsTheBowlAndEmptiesItself()
     {
         World.Start();
         GameObject quern = World.Build("Piece_Quern");
@@ -188,7 +188,7 @@ public class QuernTests
     }
 
     [Fact]
-    public void Q9_TheMeshDataGetsItsTexturesAndTheSwitchesMove()
+    public void TheMeshDataGetsItsTexturesAndTheSwitchesMove()
     {
         World.Start();
         GameObject quern = World.Build("Piece_Quern");
@@ -207,7 +207,7 @@ public class QuernTests
     }
 
     [Fact]
-    public void Q9_AFailedInstallLeavesNoPartialModelAndTheRetryBuildsOne()
+    public void AFailedInstallLeavesNoPartialModelAndTheRetryBuildsOne()
     {
         World.Start();
         const BindingFlags hidden = BindingFlags.NonPublic | BindingFlags.Static;
@@ -230,7 +230,7 @@ public class QuernTests
     }
 
     [Fact]
-    public void Q12_CleanupMigratesWheatRefreshesEntriesAndRetiresOldQuerns()
+    public void CleanupMigratesWheatRefreshesEntriesAndRetiresOldQuerns()
     {
         World.Start("PG_Wheat", "Barley");
         World.Give("PG_Wheat", 7);
